@@ -1,0 +1,14 @@
+namespace SQLTxtRunner.Agent;
+
+internal static class Program
+{
+    /// <summary>
+    /// Windows Forms needs a single-threaded apartment on the UI thread.
+    /// </summary>
+    [STAThread]
+    private static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        Application.Run(new AgentForm());
+    }
+}
