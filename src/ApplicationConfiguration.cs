@@ -6,6 +6,8 @@ internal static class ApplicationConfiguration
         // startup ahead of any form.
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+#endif
     }
 }
