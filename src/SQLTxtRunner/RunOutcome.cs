@@ -1,0 +1,3 @@
+namespace SQLTxtRunner;
+
+public sealed record RunOutcome(int Errors, int Warnings);
