@@ -44,7 +44,8 @@ public static class BatchParser
         // Batches of only white space are left out.
         void Add(int repeat)
         {
-            if (text.ToString().Trim().Length > 0) batches.Add(new Batch(text.ToString(), start, repeat));
+            var batch = text.ToString();
+            if (batch.Trim().Length > 0) batches.Add(new Batch(batch, start, repeat));
             text.Clear();
         }
     }

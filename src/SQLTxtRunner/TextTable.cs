@@ -29,6 +29,6 @@ public static class TextTable
         var lines = cells.Select((cell, i) => Math.Max(1, (cell.Length + widths[i] - 1) / widths[i])).Max();
         for (var line = 0; line < lines; line++)
             yield return string.Join(" ", cells.Select((cell, i) =>
-                cell.Substring(Math.Min(cell.Length, line * widths[i]), Math.Max(0, Math.Min(widths[i], cell.Length - line * widths[i]))).PadRight(widths[i])));
+                new string(cell.Skip(line * widths[i]).Take(widths[i]).ToArray()).PadRight(widths[i])));
     }
 }
