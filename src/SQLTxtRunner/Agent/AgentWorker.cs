@@ -40,7 +40,7 @@ public static class AgentWorker
             // Each job is limited to 30 minutes and also stops when the agent is stopped.
             execution.CancelAfter(TimeSpan.FromMinutes(30));
             var finalState = "completed";
-            var limitOrNetwork = false;
+            var relayFailed = false;
             var run = Task.Run(() =>
             {
                 try
@@ -134,14 +134,14 @@ public static class AgentWorker
             {
                 // On any relay failure the script is cancelled and awaited before leaving, so no
                 // SQL keeps running unseen.
-                limitOrNetwork = true;
+                relayFailed = true;
                 execution.Cancel();
                 await run;
                 status("Salida web interrumpida. TXT local conservado: " + file);
             }
             // Throws after the loop instead of claiming the next job, so a broken relay never runs
             // another script.
-            if (limitOrNetwork) throw new Exception("No se retransmite ni reejecuta automáticamente el SQL. Consulta el TXT local: " + file);
+            if (relayFailed) throw new Exception("No se retransmite ni reejecuta automáticamente el SQL. Consulta el TXT local: " + file);
         }
         stop.ThrowIfCancellationRequested();
     }
