@@ -24,8 +24,7 @@ namespace SQLTxtRunner
             var sourceLine = 1;
             var errors = 0;
             var warnings = 0;
-            // Sequential across an entire multi-batch multi-row-set run;
-            // independent of the per-batch counter below.
+            // Numbers the result sets across the whole run, over all batches and repetitions.
             var globalResultsetIndex = 0;
 
             // Flushing after every line means that a crash or cancellation still leaves all output
